@@ -1,0 +1,11 @@
+using BESNIXClientInstaller.components;
+
+namespace BESNIXClientInstaller.components {
+    /// <summary>
+    /// Has no members and is not used by the code shown.
+    /// </summary>
+    class MasterClient
+    {
+
+    }
+}
