@@ -119,11 +119,16 @@ namespace BESNIXClientInstaller.components {
 
                     if (!File.Exists("versions.txt"))
                     {
-                        // A failed download throws out of this getter, and the fallback list below
-                        // is not reached.
                         WebClient wc = WebClient;
                         Log.Debug(string.Format("{0} does not exist, downloading {1}", "versions.txt", "http://support.example/labs/downloads/nix_files/versions.txt"));
-                        wc.DownloadFile("http://support.example/labs/downloads/nix_files/versions.txt", "versions.txt");
+                        try
+                        {
+                            wc.DownloadFile("http://support.example/labs/downloads/nix_files/versions.txt", "versions.txt");
+                        }
+                        catch (WebException ex)
+                        {
+                            Log.Error("error downloading versions.txt, using the built-in list", ex);
+                        }
                     }
                     else
                     {

@@ -527,7 +527,15 @@ namespace BESNIXClientInstaller.components.installer {
             {
                 if (_info.Info.UseExternals == false)
                 {
-                    client.Connect();
+                    if (_info.Info.UseSu == true)
+                    {
+                        suClient.Connect();
+                        suClient.RunSu();
+                    }
+                    else
+                    {
+                        client.Connect();
+                    }
                 }
 
                 string cmd;
@@ -629,10 +637,8 @@ namespace BESNIXClientInstaller.components.installer {
                 {
                     _log.Debug(string.Format("os is not osx on {0}", _info.HSI.Host));
 
-                    // Both steps go through one command, so with DoSudo set only mkdir runs under
-                    // sudo and the mv after the semicolon runs as the login user.
-                    const string cmdfmt = "mkdir -p /etc/opt/BESClient; mv /tmp/actionsite.afxm /etc/opt/BESClient/actionsite.afxm";
-                    if (RunSshCommand(client, extClient, suClient, updateSudoCmd(cmdfmt)) == false) return false;
+                    if (RunSshCommand(client, extClient, suClient, updateSudoCmd("mkdir -p /etc/opt/BESClient")) == false) return false;
+                    if (RunSshCommand(client, extClient, suClient, updateSudoCmd("mv /tmp/actionsite.afxm /etc/opt/BESClient/actionsite.afxm")) == false) return false;
                 }
 
                 if (_info.Info.RelaySettings != null && _info.Info.RelaySettings.Count != 0)
