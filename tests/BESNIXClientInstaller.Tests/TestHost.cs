@@ -53,9 +53,10 @@ namespace BESNIXClientInstaller.Tests
 			}
 			File.WriteAllText(State + "/packages", packages.Length == 0 ? "" : string.Join("\n", packages) + "\n");
 			File.WriteAllText(State + "/log", "");
-			foreach (string file in new[] { "/tmp/actionsite.afxm", "/etc-opt/BESClient/actionsite.afxm", "/var-opt/BESClient/besclient.config.default" })
+			File.Delete(Root + "/var-opt/BESClient/besclient.config.default");
+			if (Directory.Exists(Root + "/etc-opt/BESClient"))
 			{
-				File.Delete(Root + file);
+				Directory.Delete(Root + "/etc-opt/BESClient", true);
 			}
 		}
 

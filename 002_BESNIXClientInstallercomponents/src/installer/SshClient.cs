@@ -15,6 +15,7 @@ namespace BESNIXClientInstaller.components.installer {
 
         // Sent as DONE''MARK so that the echoed line never matches, only the output.
         private static readonly Regex Done = new Regex("BESNIXDONEMARK\r?\n");
+        private static readonly Regex Prompt = new Regex("[$#%>] $");
 
         private readonly Renci.SshNet.SshClient _client;
         private readonly string _password;
@@ -66,6 +67,8 @@ namespace BESNIXClientInstaller.components.installer {
             _shell.WriteLine(_isUbuntu ? "sudo su -" : "su -");
             string answer = _shell.Expect(new Regex("assword"), Timeout) ?? _shell.Read();
             _shell.WriteLine(_isUbuntu ? _password : _rootPassword);
+            // su drops what is typed before its shell is ready, so its prompt comes first.
+            answer += _shell.Expect(Prompt, Timeout) ?? _shell.Read();
             answer += Send("stty -echo; PS1=''; PS2=''");
             _log.Debug(string.Format("su answered:{0}", answer));
             return answer;

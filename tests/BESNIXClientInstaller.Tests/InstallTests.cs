@@ -1,0 +1,121 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using BESNIXClientInstaller.components;
+using BESNIXClientInstaller.components.config;
+using BESNIXClientInstaller.components.installer;
+using PluginBase;
+using Xunit;
+
+namespace BESNIXClientInstaller.Tests
+{
+	public class InstallTests
+	{
+		private const string Package = "BESAgent-9.0.0.0-rhe6.x86_64.rpm";
+		private const string Relay = "value = http://relay:52311/bfmirror/downloads/";
+
+		public InstallTests()
+		{
+			TestHost.Reset("Linux h 2.6.32 x86_64\nRed Hat Enterprise Linux Server release 6.4 (Santiago)");
+			File.WriteAllText(Package, "package");
+			File.WriteAllText("masthead.afxm", "masthead");
+		}
+
+		[Theory]
+		[InlineData(false, false, false, false, "bfuser")]
+		[InlineData(true, false, false, false, "root")]
+		[InlineData(false, true, false, false, "root")]
+		[InlineData(false, false, true, false, "bfuser")]
+		[InlineData(false, false, false, true, "bfuser")]
+		public void InstallsTheAgentInEachMode(bool doSudo, bool useSu, bool useExternals, bool reinstall, string user)
+		{
+			GlobalInfo info = Info();
+			info.DoSudo = doSudo;
+			info.UseSu = useSu;
+			info.UseExternals = useExternals;
+			info.ReinstallClient = reinstall;
+			HostStatusInfo hsi = Hsi(reinstall);
+
+			Assert.Equal("done", Run(info, hsi));
+
+			Assert.Equal("package", File.ReadAllText(TestHost.Root + "/tmp/" + Package));
+			Assert.Equal("masthead", File.ReadAllText(TestHost.Root + "/etc-opt/BESClient/actionsite.afxm"));
+			Assert.Contains(Relay, File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
+			Assert.Contains(user + ": rpm -ivh /tmp/" + Package, TestHost.Log);
+			Assert.Contains(user + ": besclient start", TestHost.Log);
+			Assert.True(hsi.ClientInstalled);
+			Assert.Equal("Client Installed: 9.0.0.0-rhe6.x86_64.rpm", hsi.Status);
+		}
+
+		[Fact]
+		public void UpdatesTheMastheadWhereTheAgentIsInstalled()
+		{
+			File.Delete(Package);
+			HostStatusInfo hsi = Hsi(true);
+
+			Assert.Equal("done", Run(Info(), hsi));
+
+			Assert.Equal("masthead", File.ReadAllText(TestHost.Root + "/etc-opt/BESClient/actionsite.afxm"));
+			Assert.Contains(Relay, File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
+			string log = TestHost.Log;
+			Assert.True(log.IndexOf("besclient stop") < log.IndexOf("besclient start"));
+			Assert.DoesNotContain("rpm -ivh", log);
+		}
+
+		[Theory]
+		[InlineData("wrong", null)]
+		[InlineData(TestHost.Password, "masthead.afxm")]
+		[InlineData(TestHost.Password, Package)]
+		public void EndsInErrorWithoutInstallingWhenLoginOrFilesFail(string password, string missing)
+		{
+			GlobalInfo info = Info();
+			info.Password = password;
+			if (missing != null)
+			{
+				File.Delete(missing);
+			}
+
+			Assert.Equal("error", Run(info, Hsi(false)));
+			Assert.DoesNotContain("rpm -ivh", TestHost.Log);
+		}
+
+		private static GlobalInfo Info()
+		{
+			return new GlobalInfo
+			{
+				Username = TestHost.User,
+				Password = TestHost.Password,
+				RootPassword = TestHost.RootPassword,
+				Version = "90",
+				MastheadPath = "masthead.afxm",
+				InstallerConfig = InstallerConfig.Get(),
+				Agents = new Dictionary<string, string> { { "version", "9.0.0.0" }, { "rhel6x64", Package } },
+				RelaySettings = new Dictionary<string, string> { { "__RelayServer1", "http://relay:52311/bfmirror/downloads/" } }
+			};
+		}
+
+		private static HostStatusInfo Hsi(bool installed)
+		{
+			if (installed)
+			{
+				File.WriteAllText(TestHost.State + "/packages", "BESAgent-8.2.1-rhe6.x86_64\n");
+			}
+			return new HostStatusInfo(TestHost.Host) { OS = "rhel6x64", ClientInstalled = installed };
+		}
+
+		private static string Run(GlobalInfo info, HostStatusInfo hsi)
+		{
+			object result = null;
+			ManualResetEvent finished = new ManualResetEvent(false);
+			Installer installer = new Installer();
+			installer.WorkCompleteEvent += delegate(object sender, object r)
+			{
+				result = r;
+				finished.Set();
+			};
+			installer.DoWork(new InstallerInfo(hsi, info));
+			Assert.True(finished.WaitOne(120000));
+			return (string)result;
+		}
+	}
+}
