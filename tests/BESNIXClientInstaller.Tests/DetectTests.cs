@@ -9,14 +9,15 @@ namespace BESNIXClientInstaller.Tests
 	public class DetectTests
 	{
 		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void DetectsTheHostThroughThePluginChain(bool useExternals)
+		[InlineData(false, false)]
+		[InlineData(true, false)]
+		[InlineData(true, true)]
+		public void DetectsTheHostThroughThePluginChain(bool useExternals, bool useKeys)
 		{
 			TestHost.Reset("AIX bfhost 1 7 00F84C0C4C00", "  BESClient                  9.0.0.0    C     F    BES Client");
 			HostStatusInfo hsi = new HostStatusInfo(TestHost.Host);
 
-			new OS().DetermineOS(TestHost.OSInfo(hsi, useExternals), false);
+			new OS().DetermineOS(TestHost.OSInfo(hsi, useExternals, useKeys ? "unused" : TestHost.Password, useKeys), false);
 
 			Assert.Equal(11, GlobalInfo.DetectPlugins.Count);
 			Assert.Equal("AIX7", hsi.OS);

@@ -22,17 +22,19 @@ namespace BESNIXClientInstaller.Tests
 		}
 
 		[Theory]
-		[InlineData(false, false, false, false, "bfuser")]
-		[InlineData(true, false, false, false, "root")]
-		[InlineData(false, true, false, false, "root")]
-		[InlineData(false, false, true, false, "bfuser")]
-		[InlineData(false, false, false, true, "bfuser")]
-		public void InstallsTheAgentInEachMode(bool doSudo, bool useSu, bool useExternals, bool reinstall, string user)
+		[InlineData(false, false, false, false, false, "bfuser")]
+		[InlineData(true, false, false, false, false, "root")]
+		[InlineData(false, true, false, false, false, "root")]
+		[InlineData(false, false, true, false, false, "bfuser")]
+		[InlineData(false, false, true, true, false, "bfuser")]
+		[InlineData(false, false, false, false, true, "bfuser")]
+		public void InstallsTheAgentInEachMode(bool doSudo, bool useSu, bool useExternals, bool useKeys, bool reinstall, string user)
 		{
 			GlobalInfo info = Info();
 			info.DoSudo = doSudo;
 			info.UseSu = useSu;
 			info.UseExternals = useExternals;
+			info.UseKeys = useKeys;
 			info.ReinstallClient = reinstall;
 			HostStatusInfo hsi = Hsi(reinstall);
 

@@ -24,6 +24,8 @@ namespace BESNIXClientInstaller.Tests
 			// Under the test runner there is no entry assembly; the program reads its folder from
 			// that, so this exe, beside the program's files, becomes it.
 			AppDomain.CurrentDomain.ExecuteAssembly(typeof(TestHost).Assembly.Location);
+			// plink-bf and pscp-bf with keys (UseKeys) take them from this agent.
+			Environment.SetEnvironmentVariable("SSH_AUTH_SOCK", Root + "/agent.sock");
 		}
 
 		public static void Main()
@@ -73,9 +75,9 @@ namespace BESNIXClientInstaller.Tests
 		/// <summary>
 		/// What the detection gives a plugin for the host, with the program's detect command.
 		/// </summary>
-		public static OSInfo OSInfo(HostStatusInfo hsi, bool useExternals, string password = Password)
+		public static OSInfo OSInfo(HostStatusInfo hsi, bool useExternals, string password = Password, bool useKeys = false)
 		{
-			return new OSInfo(User, password, hsi, useExternals, false, 90, InstallerConfig.Get().DetectCmd, GlobalInfo.DetectPlugins);
+			return new OSInfo(User, password, hsi, useExternals, useKeys, 90, InstallerConfig.Get().DetectCmd, GlobalInfo.DetectPlugins);
 		}
 	}
 }
