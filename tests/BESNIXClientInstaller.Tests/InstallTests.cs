@@ -50,17 +50,19 @@ namespace BESNIXClientInstaller.Tests
 		}
 
 		[Fact]
-		public void UpdatesTheMastheadWhereTheAgentIsInstalled()
+		public void UpdatesTheMastheadWhereTheAgentIsInstalledAsRootThroughSu()
 		{
 			File.Delete(Package);
-			HostStatusInfo hsi = Hsi(true);
+			GlobalInfo info = Info();
+			info.UseSu = true;
 
-			Assert.Equal("done", Run(Info(), hsi));
+			Assert.Equal("done", Run(info, Hsi(true)));
 
 			Assert.Equal("masthead", File.ReadAllText(TestHost.Root + "/etc-opt/BESClient/actionsite.afxm"));
 			Assert.Contains(Relay, File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
 			string log = TestHost.Log;
-			Assert.True(log.IndexOf("besclient stop") < log.IndexOf("besclient start"));
+			int stop = log.IndexOf("root: besclient stop");
+			Assert.True(stop >= 0 && stop < log.IndexOf("root: besclient start"));
 			Assert.DoesNotContain("rpm -ivh", log);
 		}
 
