@@ -48,6 +48,7 @@ namespace BESNIXClientInstaller.Tests
 			Assert.Equal(abcSha1, CheckSum.SHA1Hash(new MemoryStream(abc)));
 			Assert.Equal(abcSha1, CheckSum.SHA1Hash("abc.txt"));
 			Assert.Equal("900150983CD24FB0D6963F7D28E17F72", CheckSum.MD5Hash("abc.txt"));
+			Assert.Equal("900150983CD24FB0D6963F7D28E17F72", CheckSum.MD5StringHash("abc"));
 			Assert.Equal("File Locked", CheckSum.MD5Hash("missing.txt"));
 			Assert.StartsWith("ERROR: ", CheckSum.SHA1Hash("missing.txt"));
 		}
