@@ -13,7 +13,7 @@ namespace BESNIXClientInstaller.components.installer {
     {
         readonly ILog _log = LogManager.GetLogger(typeof(SshClient));
 
-        // Sent as DONE''MARK so that the echoed line never matches, only the output.
+        // Sent as BESNIXDONE''MARK, so that only the output matches, never the echoed line.
         private static readonly Regex Done = new Regex("BESNIXDONEMARK\r?\n");
         private static readonly Regex Prompt = new Regex("[$#%>] $");
 
