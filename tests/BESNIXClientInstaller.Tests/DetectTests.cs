@@ -53,9 +53,9 @@ namespace BESNIXClientInstaller.Tests
 		[InlineData("SusePlugin", "Welcome to openSUSE 10.2 - Kernel", null, "suse10", null)]
 		[InlineData("ZLinuxPlugin", "Linux h 2.6.32 s390x GNU/Linux", "BESAgent-9.0.0.0-sle11.s390x", "zLinux", "9.0.0.0-sle11.s390x")]
 		[InlineData("ZLinuxPlugin", "Linux h 2.6.32 s390x GNU/Linux", null, "zLinux", null)]
-		[InlineData("DebianPlugin", "Debian GNU/Linux 6.0 \\n \\l", "ii  besagent  9.0.0.0  IBM BigFix Agent", "deb5", "9.0.0.0")]
+		[InlineData("DebianPlugin", "Debian GNU/Linux 6.0 \\n \\l", "ii  besagent  9.0.0.0  IBM agent", "deb5", "9.0.0.0")]
 		[InlineData("DebianPlugin", "Debian GNU/Linux 5.0\nx86_64", null, "deb5x64", null)]
-		[InlineData("UbuntuPlugin", "Ubuntu 12.04.5 LTS", "ii  besagent  8.2.1  Tivoli Endpoint Manager Client", "ubuntu12", "8.2.1")]
+		[InlineData("UbuntuPlugin", "Ubuntu 12.04.5 LTS", "ii  besagent  8.2.1  Tivoli agent", "ubuntu12", "8.2.1")]
 		[InlineData("UbuntuPlugin", "Ubuntu 14.04 LTS\nx86_64", null, "ubuntu14x64", null)]
 		[InlineData("AixPlugin", "AIX h 1 6 00F84C0C4C00", "BESClient 9.0.0.0 C F BES Client", "AIX6", "9.0.0.0")]
 		[InlineData("AixPlugin", "AIX h 1 5 00F84C0C4C00", "BESClient broken", "AIX5", null)]
@@ -63,7 +63,7 @@ namespace BESNIXClientInstaller.Tests
 		[InlineData("HpUxPlugin", "HP-UX h B.11.23 U 9000/800", null, "HP-UX", null)]
 		[InlineData("SunOsPlugin", "SunOS h 5.10 Generic_147148-26 i86pc i386 i86pc", "VERSION: 9.0.0.0", "sol10x86", "9.0.0.0")]
 		[InlineData("SunOsPlugin", "SunOS h 5.9 Generic sun4u sparc", null, "sol9", null)]
-		[InlineData("DarwinPlugin", "Darwin h 11.4.2 Darwin Kernel Version 11.4.2: Thu Aug 23", "com.bigfix.BESAgent 9.0.0.0", "osx107", "9.0.0.0")]
+		[InlineData("DarwinPlugin", "Darwin h 11.4.2 Darwin Kernel Version 11.4.2: Thu Aug 23", "com.example.BESAgent 9.0.0.0", "osx107", "9.0.0.0")]
 		[InlineData("DarwinPlugin", "Darwin h 9.8.0 Darwin Kernel Version 9.8.0: Wed Jul 15", null, "osx", null)]
 		public void EachPluginKnowsItsFamilyAndFindsTheAgentOnTheHost(string plugin, string release, string package, string os, string version)
 		{

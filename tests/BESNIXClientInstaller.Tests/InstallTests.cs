@@ -12,7 +12,7 @@ namespace BESNIXClientInstaller.Tests
 	public class InstallTests
 	{
 		private const string Package = "BESAgent-9.0.0.0-rhe6.x86_64.rpm";
-		private const string Relay = "value = http://relay:52311/bfmirror/downloads/";
+		private const string Relay = "value = http://relay:52311/mirror/downloads/";
 
 		public InstallTests()
 		{
@@ -94,7 +94,7 @@ namespace BESNIXClientInstaller.Tests
 				MastheadPath = "masthead.afxm",
 				InstallerConfig = InstallerConfig.Get(),
 				Agents = new Dictionary<string, string> { { "version", "9.0.0.0" }, { "rhel6x64", Package } },
-				RelaySettings = new Dictionary<string, string> { { "__RelayServer1", "http://relay:52311/bfmirror/downloads/" } }
+				RelaySettings = new Dictionary<string, string> { { "__RelayServer1", "http://relay:52311/mirror/downloads/" } }
 			};
 		}
 

@@ -32,7 +32,7 @@ namespace BESNIXClientInstaller.Tests
 		public void DetectsAndInstallsFromTheMainWindow()
 		{
 			File.WriteAllText("masthead.afxm", "masthead");
-			File.WriteAllText("clientsettings.cfg", "__RelayServer1=http://relay:52311/bfmirror/downloads/\n");
+			File.WriteAllText("clientsettings.cfg", "__RelayServer1=http://relay:52311/mirror/downloads/\n");
 			Dictionary<string, string> site = new Dictionary<string, string>
 			{
 				{ Site + "versions.txt", "80\n90\n" },
@@ -64,7 +64,7 @@ namespace BESNIXClientInstaller.Tests
 				ProgressBar progress = Find<DownloaderPanel>(form, Package).Progress;
 				Assert.Equal(progress.Maximum, progress.Value);
 				Assert.Equal(200000, new FileInfo(TestHost.Root + "/tmp/" + Package).Length);
-				Assert.Contains("value = http://relay:52311/bfmirror/downloads/", File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
+				Assert.Contains("value = http://relay:52311/mirror/downloads/", File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
 				Assert.Contains("127.0.0.1: Client Installed: " + Package.Substring(9), Find<ListBox>(form, "messages").Items[Find<ListBox>(form, "messages").Items.Count - 1].ToString());
 			}
 		}
