@@ -92,9 +92,8 @@ namespace PluginBase
 		{
 			_log.Debug("entering RunCommand");
 
-			// The remote command is appended without quoting, so the caller must pass it already
-			// escaped for the command line.
-			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), arguments };
+			// The remote command goes as one quoted argument, so its own quotes reach the host.
+			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
 			var ctc = new ExecuteProcess(_executable, args);
 			string output = ctc.Execute();
 
@@ -118,7 +117,7 @@ namespace PluginBase
 		{
 			_log.Debug("entering RunCommand");
 
-			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), arguments };
+			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
 			var ctc = new ExecuteProcess(_executable, args);
 			stdOut = ctc.Execute();
 

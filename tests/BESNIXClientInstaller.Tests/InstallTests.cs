@@ -26,6 +26,7 @@ namespace BESNIXClientInstaller.Tests
 		[InlineData(true, false, false, false, false, "root")]
 		[InlineData(false, true, false, false, false, "root")]
 		[InlineData(false, false, true, false, false, "bfuser")]
+		[InlineData(true, false, true, false, false, "root")]
 		[InlineData(false, false, true, true, false, "bfuser")]
 		[InlineData(false, false, false, false, true, "bfuser")]
 		public void InstallsTheAgentInEachMode(bool doSudo, bool useSu, bool useExternals, bool useKeys, bool reinstall, string user)
@@ -42,7 +43,9 @@ namespace BESNIXClientInstaller.Tests
 
 			Assert.Equal("package", File.ReadAllText(TestHost.Root + "/tmp/" + Package));
 			Assert.Equal("masthead", File.ReadAllText(TestHost.Root + "/etc-opt/BESClient/actionsite.afxm"));
-			Assert.Contains(Relay, File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
+			string config = File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default");
+			Assert.Matches(@"(?m)^\[Software\\\w+\\\w+\\Settings\\Client\\__RelayServer1\]$", config);
+			Assert.Contains(Relay, config);
 			Assert.Contains(user + ": rpm -ivh /tmp/" + Package, TestHost.Log);
 			Assert.Contains(user + ": besclient start", TestHost.Log);
 			Assert.True(hsi.ClientInstalled);
