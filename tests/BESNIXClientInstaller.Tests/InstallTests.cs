@@ -70,19 +70,25 @@ namespace BESNIXClientInstaller.Tests
 		}
 
 		[Theory]
-		[InlineData("wrong", null)]
-		[InlineData(TestHost.Password, "masthead.afxm")]
-		[InlineData(TestHost.Password, Package)]
-		public void EndsInErrorWithoutInstallingWhenLoginOrFilesFail(string password, string missing)
+		[InlineData("wrong", TestHost.RootPassword, false, null, "Failure: ")]
+		[InlineData("wrong", TestHost.RootPassword, true, null, "Failure: ")]
+		[InlineData(TestHost.Password, "wrong", true, null, "ERROR : The Password provided for the su login is incorrect.")]
+		[InlineData(TestHost.Password, TestHost.RootPassword, false, "masthead.afxm", "Failure: ")]
+		[InlineData(TestHost.Password, TestHost.RootPassword, false, Package, "Failure: ")]
+		public void EndsInErrorWithoutInstallingWhenLoginOrFilesFail(string password, string rootPassword, bool useSu, string missing, string status)
 		{
 			GlobalInfo info = Info();
 			info.Password = password;
+			info.RootPassword = rootPassword;
+			info.UseSu = useSu;
 			if (missing != null)
 			{
 				File.Delete(missing);
 			}
+			List<string> statuses = new List<string>();
 
-			Assert.Equal("error", Run(info, Hsi(false)));
+			Assert.Equal("error", Run(info, Hsi(false), statuses));
+			Assert.Contains(statuses, s => s.StartsWith(status));
 			Assert.DoesNotContain("rpm -ivh", TestHost.Log);
 		}
 
@@ -110,7 +116,7 @@ namespace BESNIXClientInstaller.Tests
 			return new HostStatusInfo(TestHost.Host) { OS = "rhel6x64", ClientInstalled = installed };
 		}
 
-		private static string Run(GlobalInfo info, HostStatusInfo hsi)
+		private static string Run(GlobalInfo info, HostStatusInfo hsi, List<string> statuses = null)
 		{
 			object result = null;
 			ManualResetEvent finished = new ManualResetEvent(false);
@@ -119,6 +125,13 @@ namespace BESNIXClientInstaller.Tests
 			{
 				result = r;
 				finished.Set();
+			};
+			installer.StatusMessageEvent += delegate(object sender, string msg)
+			{
+				if (statuses != null)
+				{
+					statuses.Add(msg);
+				}
 			};
 			installer.DoWork(new InstallerInfo(hsi, info));
 			Assert.True(finished.WaitOne(120000));

@@ -60,7 +60,7 @@ namespace BESNIXClientInstaller.components.installer {
 
                     // The reply is lowercased first, so these words match in any case. The errors
                     // list above is not consulted.
-                    if (ResponseString.Contains("sorry") || ResponseString.Contains("incorrect") ||  ResponseString.Contains("denied"))
+                    if (ResponseString.Contains("sorry") || ResponseString.Contains("incorrect") ||  ResponseString.Contains("denied") || ResponseString.Contains("authentication failure"))
                     {
                         Log("ERROR : The Password provided for the su login is incorrect.");
                         return false;
@@ -382,9 +382,8 @@ namespace BESNIXClientInstaller.components.installer {
             catch (Exception ex)
             {
                 _log.Error("error in DoInstall", ex);
-                // Rethrown on a pool thread with no caller to catch it, so an exception here ends
-                // the process and WorkCompleteEvent is not raised.
-                throw;
+                Log(string.Format("Failure: {0}", ex.Message));
+                OnWorkCompleteEvent("error");
             }
             _log.Debug("exiting DoInstall");
         }
