@@ -36,8 +36,7 @@ namespace BESNIXClientInstaller.Tests
 			Dictionary<string, string> site = new Dictionary<string, string>
 			{
 				{ Site + "versions.txt", "80\n90\n" },
-				{ Site + "90.txt", "version=9.0.0.0\nrhel6x64=" + Package + "\n" },
-				{ Site + "90/" + Package, new string('p', 200000) }
+				{ Site + "90.txt", "version=9.0.0.0\nrhel6x64=" + Package + "\n" }
 			};
 
 			using (new Proxy(site))
@@ -57,6 +56,12 @@ namespace BESNIXClientInstaller.Tests
 				Assert.Equal("Client not Installed", hosts.Items[0].SubItems[2].Text);
 
 				hosts.Items[0].Checked = true;
+				ListBox messages = Find<ListBox>(form, "messages");
+				Find<Button>(form, "install").PerformClick();
+				WaitFor(() => messages.Items.Count > 0 && messages.Items[messages.Items.Count - 1].ToString().StartsWith("Failure: download of " + Package));
+				Assert.False(File.Exists(Package));
+
+				site[Site + "90/" + Package] = new string('p', 200000);
 				Find<Button>(form, "install").PerformClick();
 				WaitFor(() => hosts.Items[0].SubItems[2].Text != "Client not Installed");
 
@@ -65,7 +70,7 @@ namespace BESNIXClientInstaller.Tests
 				Assert.Equal(progress.Maximum, progress.Value);
 				Assert.Equal(200000, new FileInfo(TestHost.Root + "/tmp/" + Package).Length);
 				Assert.Contains("value = http://relay:52311/mirror/downloads/", File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default"));
-				Assert.Contains("127.0.0.1: Client Installed: " + Package.Substring(9), Find<ListBox>(form, "messages").Items[Find<ListBox>(form, "messages").Items.Count - 1].ToString());
+				Assert.Contains("127.0.0.1: Client Installed: " + Package.Substring(9), messages.Items[messages.Items.Count - 1].ToString());
 			}
 		}
 

@@ -29,7 +29,7 @@ namespace BESNIXClientInstaller.ui {
         private readonly TableLayoutPanel _fields = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2 };
         private readonly ListView _hostList = new ListView { Name = "hostList", View = View.Details, CheckBoxes = true, FullRowSelect = true, Dock = DockStyle.Fill };
         private readonly ListBox _messages = new ListBox { Name = "messages", Height = 150, Dock = DockStyle.Bottom };
-        private readonly FlowLayoutPanel _downloads = new FlowLayoutPanel { Name = "downloads", AutoSize = true, Dock = DockStyle.Bottom };
+        private readonly FlowLayoutPanel _downloads = new FlowLayoutPanel { Name = "downloads", Height = 60, AutoScroll = true, Dock = DockStyle.Bottom };
         private readonly TextBox _hosts, _username, _password, _rootPassword, _masthead, _settings;
         private readonly CheckBox _sudo, _su, _externals, _useKeys, _reinstall;
         private readonly ComboBox _version = new ComboBox { Name = "version", DropDownStyle = ComboBoxStyle.DropDownList };
@@ -186,7 +186,16 @@ namespace BESNIXClientInstaller.ui {
                 if (!File.Exists(list))
                 {
                     _log.Debug(string.Format("{0} does not exist, downloading it", list));
-                    GlobalInfo.WebClient.DownloadFile(string.Format("{0}/{1}", NixFiles, list), list);
+                    try
+                    {
+                        GlobalInfo.WebClient.DownloadFile(string.Format("{0}/{1}", NixFiles, list), list);
+                    }
+                    catch
+                    {
+                        // A failed download leaves an empty file, which the next Install would read.
+                        File.Delete(list);
+                        throw;
+                    }
                 }
                 _info.Agents = ReadPairs(list);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Net;
 using System.Windows.Forms;
 using BESNIXClientInstaller.components;
@@ -46,6 +47,8 @@ namespace BESNIXClientInstaller.ui.controls {
                 else
                 {
                     _log.Error(string.Format("error downloading {0}", info.FullDownloadUrl), e.Error);
+                    // Removed, so the next Install downloads it again instead of uploading it empty.
+                    File.Delete(info.Filename);
                 }
                 DownloadComplete(this, e);
             };
