@@ -42,6 +42,7 @@ namespace BESNIXClientInstaller.Tests
 			Assert.Equal("done", Run(info, hsi));
 
 			Assert.Equal("package", File.ReadAllText(TestHost.Root + "/tmp/" + Package));
+			Assert.Equal("1777", new ExecuteProcess("stat", new List<string> { "-c", "%a", TestHost.Root + "/tmp" }).Execute());
 			Assert.Equal("masthead", File.ReadAllText(TestHost.Root + "/etc-opt/BESClient/actionsite.afxm"));
 			string config = File.ReadAllText(TestHost.Root + "/var-opt/BESClient/besclient.config.default");
 			Assert.Matches(@"(?m)^\[Software\\\w+\\\w+\\Settings\\Client\\__RelayServer1\]$", config);
@@ -67,6 +68,21 @@ namespace BESNIXClientInstaller.Tests
 			int stop = log.IndexOf("root: besclient stop");
 			Assert.True(stop >= 0 && stop < log.IndexOf("root: besclient start"));
 			Assert.DoesNotContain("rpm -ivh", log);
+		}
+
+		[Fact]
+		public void UpdatesTheMastheadOnOsxWithThePasswordMasked()
+		{
+			GlobalInfo info = Info();
+			HostStatusInfo hsi = Hsi(true);
+			hsi.OS = "osx";
+			List<string> statuses = new List<string>();
+
+			Assert.Equal("done", Run(info, hsi, statuses));
+
+			Assert.Contains("root: launchctl unload /Library/LaunchDaemons/BESAgentDaemon.plist", TestHost.Log);
+			Assert.Contains("Executing: echo " + new string('X', TestHost.Password.Length + 2) + " | sudo -S launchctl unload /Library/LaunchDaemons/BESAgentDaemon.plist", statuses);
+			Assert.DoesNotContain(statuses, s => s.Contains(TestHost.Password));
 		}
 
 		[Theory]

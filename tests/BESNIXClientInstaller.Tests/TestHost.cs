@@ -14,7 +14,7 @@ namespace BESNIXClientInstaller.Tests
 	{
 		public const string Host = "127.0.0.1";
 		public const string User = "bfuser";
-		public const string Password = "bfpass";
+		public const string Password = "bf$1pass";
 		public const string RootPassword = "rootpass";
 		public const string Root = "/var/tmp/besnix-testhost";
 		public const string State = Root + "/state";

@@ -83,9 +83,8 @@ namespace BESNIXClientInstaller.components.config
                 // A repeated section replaces the earlier collection instead of merging into it.
                 Uninstalls = new ConfigInfoByName();
 
-                // Every child node becomes an entry, so comments or whitespace nodes in a section
-                // would fail on missing attributes.
-                foreach (XmlNode n in node)
+                // Every child element becomes an entry; comments in a section are skipped.
+                foreach (XmlNode n in node.SelectNodes("*"))
                 {
                     Uninstalls.Add(new ConfigInfo(n));
                 }
@@ -114,7 +113,7 @@ namespace BESNIXClientInstaller.components.config
             {
                 Stops = new ConfigInfoByName();
 
-                foreach (XmlNode n in node)
+                foreach (XmlNode n in node.SelectNodes("*"))
                 {
                     Stops.Add(new ConfigInfo(n));
                 }
@@ -131,7 +130,7 @@ namespace BESNIXClientInstaller.components.config
         {
             Startups = new ConfigInfoByName();
 
-            foreach (XmlNode n in node)
+            foreach (XmlNode n in node.SelectNodes("*"))
             {
                 Startups.Add(new ConfigInfo(n));
             }
@@ -141,7 +140,7 @@ namespace BESNIXClientInstaller.components.config
         {
             Installs = new ConfigInfoByName();
 
-            foreach (XmlNode n in node)
+            foreach (XmlNode n in node.SelectNodes("*"))
             {
                 Installs.Add(new ConfigInfo(n));
             }

@@ -28,7 +28,7 @@ namespace BESNIXClientInstaller.components.installer {
 
         /// <summary>
         /// Only the su path is checked; with externals or without su this returns true without
-        /// touching the host. On a failed su check the client is returned without being closed.
+        /// touching the host. The su client is closed whether or not the check passes.
         /// </summary>
         public bool TestLogin()
         {
@@ -63,6 +63,7 @@ namespace BESNIXClientInstaller.components.installer {
                     if (ResponseString.Contains("sorry") || ResponseString.Contains("incorrect") ||  ResponseString.Contains("denied") || ResponseString.Contains("authentication failure"))
                     {
                         Log("ERROR : The Password provided for the su login is incorrect.");
+                        suClient.Close();
                         return false;
                     }
 
@@ -154,11 +155,11 @@ namespace BESNIXClientInstaller.components.installer {
             }
             finally
             {
-                // Only the SshExec client is closed; the su client opened above is not closed
-                // here.
+                // Both clients are closed; only the one the mode needs was opened.
                 if (_info.Info.UseExternals == false)
                 {
                     Ssh.Close();
+                    suClient.Close();
                 }
             }
             _log.Debug("leaving RunCommand");
@@ -309,8 +310,9 @@ namespace BESNIXClientInstaller.components.installer {
                 }
 
                 // Opens /tmp to everyone before the copy, since every file is uploaded there and
-                // later read by the install commands.
-                if (RunCommand("chmod 777 /tmp") == false)
+                // later read by the install commands; the sticky bit stays, so no user can remove
+                // another's files.
+                if (RunCommand("chmod 1777 /tmp") == false)
                 {
                     OnWorkCompleteEvent("error");
                     return;
@@ -491,7 +493,7 @@ namespace BESNIXClientInstaller.components.installer {
             }
 
             // match pattern
-            Regex exp = new Regex(@"%\$pwdbegin\$%(.*)%\$pwdend\$%");
+            Regex exp = new Regex(@"%\$pwdbegin\$%(.*?)%\$pwdend\$%");
             Match match = exp.Match(input);
             if (!match.Success)
             {
@@ -503,7 +505,7 @@ namespace BESNIXClientInstaller.components.installer {
             // replace with mask value
             string mask = GlobalInfo.MaskPassword(match.Groups[1].Value);
             cmds.Add(exp.Replace(input, mask));
-            cmds.Add(exp.Replace(input, match.Groups[1].Value));
+            cmds.Add(exp.Replace(input, m => m.Groups[1].Value));
             return cmds;
         }
 
@@ -539,16 +541,17 @@ namespace BESNIXClientInstaller.components.installer {
 
                 string cmd;
 
-                // On osx the stop command is formatted with the password, elsewhere with the agent
-                // version; version 80 and later use the Cmd80 template, and the non-osx Cmd80 is
-                // used without formatting.
+                // On osx the stop command is formatted with the quoted password in its mask markers,
+                // elsewhere with the agent version; version 80 and later use the Cmd80 template, and
+                // the non-osx Cmd80 is used without formatting.
                 if (_info.HSI.OS.StartsWith("osx"))
                 {
+                    string password = string.Format("%$pwdbegin$%{0}%$pwdend$%", QuoteForShell(_info.Info.Password));
                     // Stops, Startups and Installs are indexed by the host's OS string, so an OS
                     // missing from the config throws KeyNotFoundException, which is logged and
                     // turned into false.
-                    cmd = version < 80 ? string.Format(_info.Info.InstallerConfig.Stops[_info.HSI.OS].CommandLine, _info.Info.Password) :
-                                         string.Format(_info.Info.InstallerConfig.Stops[_info.HSI.OS].Cmd80, _info.Info.Password);
+                    cmd = version < 80 ? string.Format(_info.Info.InstallerConfig.Stops[_info.HSI.OS].CommandLine, password) :
+                                         string.Format(_info.Info.InstallerConfig.Stops[_info.HSI.OS].Cmd80, password);
                 }
                 else
                 {
@@ -704,9 +707,7 @@ namespace BESNIXClientInstaller.components.installer {
                 }
             }
 
-            // Each line carries its own password markers, but MaskPassword's greedy match treats
-            // the joined text as one run, which is the case the earlier comment on that regex
-            // describes.
+            // Each line carries its own password markers, and MaskPassword replaces each pair.
             string cmd = string.Join("\n", cmds.ToArray());
 
             bool rc = RunSshCommand(client, extClient, suClient, cmd);
@@ -757,7 +758,7 @@ namespace BESNIXClientInstaller.components.installer {
                     if (_info.Info.RelaySettings != null && _info.Info.RelaySettings.Count != 0)
                     {
                         // Local temp file named with a fresh GUID so parallel hosts never share
-                        // one; it is not deleted after the upload.
+                        // one; it is deleted after the upload.
                         string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid() + ".cfg");
                         System.IO.StreamWriter unixRelaySettingsFile = new System.IO.StreamWriter(path);
 
@@ -777,6 +778,7 @@ namespace BESNIXClientInstaller.components.installer {
                         {
                             client.Put(path, "/tmp/clientsettings.cfg");
                         }
+                        System.IO.File.Delete(path);
                     }
                 }
 
