@@ -54,11 +54,11 @@ namespace PluginBase
 				// FileShare.ReadWrite lets a file that another process holds open for writing
 				// still be hashed, and the 512 KB buffer cuts down the number of reads on large
 				// files.
-				var fileCheck = new FileStream(pathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 524288);
-
-				byte[] hash = sha.ComputeHash(fileCheck);
-
-				fileCheck.Close();
+				byte[] hash;
+				using (var fileCheck = new FileStream(pathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 524288))
+				{
+					hash = sha.ComputeHash(fileCheck);
+				}
 				var hashString = BitConverter.ToString(hash);
 				hashString = hashString.Replace("-", "");
 				strResult = hashString;
@@ -76,11 +76,11 @@ namespace PluginBase
 			var md5 = new MD5CryptoServiceProvider();
 			try
 			{
-				var fileCheck = new FileStream(pathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 524288);
-
-				byte[] hash = md5.ComputeHash(fileCheck);
-
-				fileCheck.Close();
+				byte[] hash;
+				using (var fileCheck = new FileStream(pathName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 524288))
+				{
+					hash = md5.ComputeHash(fileCheck);
+				}
 				var hashString = BitConverter.ToString(hash);
 				hashString = hashString.Replace("-", "");
 				strResult = hashString;

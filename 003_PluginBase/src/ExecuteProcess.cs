@@ -77,6 +77,7 @@ namespace PluginBase
 			// WaitForExit with no timeout blocks until the child exits, and a hung process blocks
 			// the caller for good.
 			p.WaitForExit();
+			p.Close();
 			// Only stdout forms the return value. Anything on stderr is reported through Errors
 			// and ContainsError.
 			string output = String.Join("\n", _output.ToArray());

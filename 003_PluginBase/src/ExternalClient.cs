@@ -92,8 +92,9 @@ namespace PluginBase
 		{
 			_log.Debug("entering RunCommand");
 
-			// The remote command goes as one quoted argument, so its own quotes reach the host.
-			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
+			// The remote command goes as one quoted argument, so its own quotes reach the host;
+			// -batch keeps the tool from prompting, as in Put.
+			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), "-batch", QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
 			var ctc = new ExecuteProcess(_executable, args);
 			string output = ctc.Execute();
 
@@ -117,7 +118,7 @@ namespace PluginBase
 		{
 			_log.Debug("entering RunCommand");
 
-			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
+			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), "-batch", QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
 			var ctc = new ExecuteProcess(_executable, args);
 			stdOut = ctc.Execute();
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using PluginBase;
 using Xunit;
 
@@ -22,6 +23,10 @@ namespace BESNIXClientInstaller.Tests
 			string stdOut = null, stdErr = null;
 			plink.RunCommand("echo out; echo problem >&2", ref stdOut, ref stdErr);
 			Assert.Equal("problem", stdOut);
+
+			// A host whose key is not known yet fails at once instead of waiting for an answer.
+			ExternalClient unknown = new ExternalClient("127.1", TestHost.User, TestHost.Password, "plink-bf", false);
+			Assert.True(Task.Run(() => unknown.RunCommand("id -un")).Wait(30000));
 
 			File.WriteAllText("put.txt", "payload");
 			new ExternalClient(TestHost.Host, TestHost.User, TestHost.Password, "pscp-bf", false).Put("put.txt", "/tmp/put.txt");
