@@ -98,11 +98,10 @@ namespace PluginBase
 			var ctc = new ExecuteProcess(_executable, args);
 			string output = ctc.Execute();
 
-			// Any stderr output replaces stdout entirely, including harmless warnings.
+			// Only stdout is returned; stderr output, harmless warnings included, is logged.
 			if (ctc.ContainsError)
 			{
 				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", ctc.Errors)));
-				output = String.Join("\n", ctc.Errors);
 			}
 
 			_log.Debug("exiting RunCommand");
@@ -111,8 +110,7 @@ namespace PluginBase
 		}
 
 		/// <summary>
-		/// stdErr is never assigned, and error text is returned through stdOut, the same as the
-		/// single-argument overload.
+		/// stdOut gets the command's standard output and stdErr its error text, if there is any.
 		/// </summary>
 		public void RunCommand(string arguments, ref string stdOut, ref string stdErr)
 		{
@@ -125,7 +123,7 @@ namespace PluginBase
 			if (ctc.ContainsError)
 			{
 				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", ctc.Errors)));
-				stdOut = String.Join("\n", ctc.Errors);
+				stdErr = String.Join("\n", ctc.Errors);
 			}
 
 			_log.Debug("exiting RunCommand");

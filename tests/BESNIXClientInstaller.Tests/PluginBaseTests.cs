@@ -18,11 +18,12 @@ namespace BESNIXClientInstaller.Tests
 		public void ExternalClientRunsCommandsAndPutsFilesThroughPlink()
 		{
 			ExternalClient plink = new ExternalClient(TestHost.Host, TestHost.User, TestHost.Password, "plink-bf", false);
-			Assert.Equal("bfuser", plink.RunCommand("id -un"));
+			Assert.Equal("bfuser", plink.RunCommand("id -un; echo warning >&2"));
 
 			string stdOut = null, stdErr = null;
 			plink.RunCommand("echo out; echo problem >&2", ref stdOut, ref stdErr);
-			Assert.Equal("problem", stdOut);
+			Assert.Equal("out", stdOut);
+			Assert.Equal("problem", stdErr);
 
 			// A host whose key is not known yet fails at once instead of waiting for an answer.
 			ExternalClient unknown = new ExternalClient("127.1", TestHost.User, TestHost.Password, "plink-bf", false);
