@@ -84,9 +84,15 @@ namespace PluginDetectDebian
                     {
                         stop = results.IndexOf("IBM");
                     }
+                    if (stop == -1)
+                    {
+                        var word = Regex.Match(results, @"besagent\s+\S+");
+                        stop = word.Index + word.Length + 1;
+                    }
                     // The length is the span between "besagent" and the vendor word, minus one
                     // more character; "Tivoli" is tried first and "IBM" only when "Tivoli" is
-                    // absent, so the first of those words to appear bounds the version.
+                    // absent, so the first of those words to appear bounds the version. With
+                    // neither word, the version is the word after "besagent".
                     var version = results.Substring(start + "besagent".Length, (stop - start - "besagent".Length) - 1).Trim();
                     status = string.Format("Client Installed: {0}", version);
                     clientInstalled = true;

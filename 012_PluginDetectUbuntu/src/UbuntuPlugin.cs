@@ -100,10 +100,14 @@ namespace PluginDetectUbuntu {
                         end = dpkgOut.IndexOf("Tivoli");
                         if (end == -1)
                             end = dpkgOut.IndexOf("IBM");
+                        if (end == -1) {
+                            Match word = Regex.Match(dpkgOut, @"besagent\s+\S+");
+                            end = word.Index + word.Length + 1;
+                        }
 
                         // The version is the text between "besagent" and the vendor name, less one
                         // separator character; e.g. "ii  besagent  9.2.1  IBM..." yields "9.2.1"
-                        // after trimming.
+                        // after trimming. Without a vendor name it is the word after "besagent".
                         string clientVer = dpkgOut.Substring(start + "besagent".Length, end - start - "besagent".Length - 1).Trim();
 
                         status = String.Format("Client Installed: {0}", clientVer);
