@@ -121,8 +121,14 @@ namespace PluginDetectDarwin
                         _log.Debug("Using scp to put BESAgentControlPanel.sh onto remote machine");
                         var scp = new Scp(extClient.getHost(), extClient.getUsername(), extClient.getPassword());
                         scp.Connect();
-                        scp.Put(@"BESAgentControlPanel.sh", @"/tmp/BESAgentControlPanel.sh");
-                        scp.Close();
+                        try
+                        {
+                            scp.Put(@"BESAgentControlPanel.sh", @"/tmp/BESAgentControlPanel.sh");
+                        }
+                        finally
+                        {
+                            scp.Close();
+                        }
                         _log.Debug(string.Format("ostype is osx, running >sh /tmp/BESAgentControlPanel.sh -version< on {0}", hsi.Host));
 
                         if (!client.Connected)
@@ -134,8 +140,9 @@ namespace PluginDetectDarwin
                     }
 
                     _log.Debug("Checking return output from BESAgentControlPanel.sh script");
-                    // Stdout is preferred; stderr is used only when stdout is empty.
-                    var result = o.Length > 0 ? o : e;
+                    // Stdout is preferred; stderr is used only when stdout is empty. The trailing
+                    // newline is trimmed.
+                    var result = (o.Length > 0 ? o : e).Trim();
                     // Any output other than "n/a", in any case, counts as installed, including
                     // empty output from both streams.
                     if (result.ToLower() != "n/a")
