@@ -77,13 +77,13 @@ namespace PluginBase
 			// With keys, -agent replaces the password argument. -batch keeps the tool from
 			// prompting, which would otherwise hang because stdin is redirected.
 			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), "-batch", QuoteArgument(fromFilePath), QuoteArgument(String.Format("{0}@{1}:{2}", _username, _host, toFilePath)) };
-			var ctc = new ExecuteProcess(_executable, args);
-			ctc.Execute();
+			var process = new ExecuteProcess(_executable, args);
+			process.Execute();
 
-			if (ctc.ContainsError)
+			if (process.ContainsError)
 			{
 
-				_log.Error(String.Format("error in Put:{0}", String.Join("\n", ctc.Errors)));
+				_log.Error(String.Format("error in Put:{0}", String.Join("\n", process.Errors)));
 			}
 			_log.Debug("exiting Put");
 		}
@@ -95,13 +95,13 @@ namespace PluginBase
 			// The remote command goes as one quoted argument, so its own quotes reach the host;
 			// -batch keeps the tool from prompting, as in Put.
 			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), "-batch", QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
-			var ctc = new ExecuteProcess(_executable, args);
-			string output = ctc.Execute();
+			var process = new ExecuteProcess(_executable, args);
+			string output = process.Execute();
 
 			// Only stdout is returned; stderr output, harmless warnings included, is logged.
-			if (ctc.ContainsError)
+			if (process.ContainsError)
 			{
-				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", ctc.Errors)));
+				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", process.Errors)));
 			}
 
 			_log.Debug("exiting RunCommand");
@@ -117,13 +117,13 @@ namespace PluginBase
 			_log.Debug("entering RunCommand");
 
 			var args = new List<string> { _useKeys ? "-agent" : String.Format("-pw {0}", QuoteArgument(_password)), "-batch", QuoteArgument(String.Format("{0}@{1}", _username, _host)), QuoteArgument(arguments) };
-			var ctc = new ExecuteProcess(_executable, args);
-			stdOut = ctc.Execute();
+			var process = new ExecuteProcess(_executable, args);
+			stdOut = process.Execute();
 
-			if (ctc.ContainsError)
+			if (process.ContainsError)
 			{
-				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", ctc.Errors)));
-				stdErr = String.Join("\n", ctc.Errors);
+				_log.Error(String.Format("error in RunCommand:{0}", String.Join("\n", process.Errors)));
+				stdErr = String.Join("\n", process.Errors);
 			}
 
 			_log.Debug("exiting RunCommand");

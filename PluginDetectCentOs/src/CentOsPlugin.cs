@@ -41,15 +41,15 @@ namespace PluginDetectCentOs
                 m = Regex.Match(line, @"^CentOS release\s(\d).*");
                 if (m.Success)
                 {
-                    string temp0 = m.Groups[1].Value;
-                    if (temp0.Contains("."))
+                    string release = m.Groups[1].Value;
+                    if (release.Contains("."))
                     {
-                        string[] t = temp0.Split(',');
+                        string[] t = release.Split(',');
                         tempVer = t[0];
                     }
                     else
                     {
-                        tempVer = temp0;
+                        tempVer = release;
                     }
                 }
 

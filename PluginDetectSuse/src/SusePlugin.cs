@@ -23,34 +23,34 @@ namespace PluginDetectSuse
 		public bool DetermineOS(string input, OSInfo osInfo, SshExec client, ExternalClient extClient, bool doSudo)
 		{
 			StringReader strReader = new StringReader(input);
-			string temp;
+			string line;
 			string ostype = "Unknown";
 			string suseArch = "";
 			string versionStr = "";
 
-			for (temp = strReader.ReadLine(); temp != null; temp = strReader.ReadLine())
+			for (line = strReader.ReadLine(); line != null; line = strReader.ReadLine())
 			{
-				_log.Debug(string.Format("processing line in DetermineOS:{0} on {1}", temp, osInfo.HSI.Host));
+				_log.Debug(string.Format("processing line in DetermineOS:{0} on {1}", line, osInfo.HSI.Host));
 				// Any line containing x86_64 marks the host as 64-bit, independent of which line
 				// supplies the version.
-				Match mArch = Regex.Match(temp, "x86_64");
+				Match mArch = Regex.Match(line, "x86_64");
 				if (mArch.Success)
 				{
 					suseArch = "x64";
 				}
-				Match oVersion = Regex.Match(temp, @"^Welcome to openSUSE.(\d+).*");
+				Match oVersion = Regex.Match(line, @"^Welcome to openSUSE.(\d+).*");
 				if (oVersion.Success)
 				{
 					versionStr = oVersion.Groups[1].Value;
 				}
-				oVersion = Regex.Match(temp, @"^openSUSE.(\d+).*");
+				oVersion = Regex.Match(line, @"^openSUSE.(\d+).*");
 				if (oVersion.Success)
 				{
 					versionStr = oVersion.Groups[1].Value;
 				}
 				// All three patterns run on every line, so the last matching line in the release
 				// text decides the version.
-				oVersion = Regex.Match(temp, "SUSE [Ll][Ii][Nn][Uu][Xx] Enterprise (?:Server|Desktop)\\s(\\d+).*");
+				oVersion = Regex.Match(line, "SUSE [Ll][Ii][Nn][Uu][Xx] Enterprise (?:Server|Desktop)\\s(\\d+).*");
 				if (oVersion.Success)
 				{
 					versionStr = oVersion.Groups[1].Value;
@@ -107,12 +107,12 @@ namespace PluginDetectSuse
 			// "suse" or "susex64".
 			if (ostype.StartsWith("suse"))
 			{
-				string tempStr;
+				string output;
 
 				if (useExternals)
 				{
 					_log.Debug(string.Format("ostype is suse, running >rpm -qa | grep -i besagent< using external tools on {0}", hsi.Host));
-					tempStr = extClient.RunCommand("rpm -qa | grep -i besagent");
+					output = extClient.RunCommand("rpm -qa | grep -i besagent");
 				}
 				else
 				{
@@ -121,17 +121,17 @@ namespace PluginDetectSuse
 					{
 						client.Connect();
 					}
-					tempStr = client.RunCommand("rpm -qa | grep -i besagent");
+					output = client.RunCommand("rpm -qa | grep -i besagent");
 				}
 
-				if (tempStr.Length > 0)
+				if (output.Length > 0)
 				{
-					_log.Debug(string.Format("rpm -qa | grep -i bes returned: {0}", tempStr));
+					_log.Debug(string.Format("rpm -qa | grep -i bes returned: {0}", output));
 					_log.Debug(string.Format("client agent found on {0}", hsi.Host));
 					// Keeps the text after the first hyphen. Example: "BESAgent-9.5.1-sle11" gives
 					// "9.5.1-sle11"; with no hyphen, IndexOf gives -1 and the whole output is
 					// kept.
-					result = string.Format("Client Installed: {0}", tempStr.Substring(tempStr.IndexOf("-") + 1).Trim());
+					result = string.Format("Client Installed: {0}", output.Substring(output.IndexOf("-") + 1).Trim());
 					clientInstalled = true;
 				}
 

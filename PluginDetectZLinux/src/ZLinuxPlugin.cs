@@ -14,32 +14,32 @@ namespace PluginDetectZLinux {
 
         public bool DetermineOS(string input, OSInfo osInfo, SshExec client, ExternalClient extClient, bool doSudo) {
             var sr = new StringReader(input);
-            string tmp = "Unknown";
+            string ostype = "Unknown";
 
             // read all lines
-            var lin = sr.ReadLine();
-            while (lin != null) {
-                _log.Debug($"processing line in DetermineOS:{lin} on {osInfo.HSI.Host}");
-                var m = Regex.Match(lin, "s390x");
+            var line = sr.ReadLine();
+            while (line != null) {
+                _log.Debug($"processing line in DetermineOS:{line} on {osInfo.HSI.Host}");
+                var m = Regex.Match(line, "s390x");
                 if (m.Success) {
-                    tmp = "zLinux";
+                    ostype = "zLinux";
                 }
 
-                lin = sr.ReadLine();
+                line = sr.ReadLine();
             }
 
             sr.Close();
 
             // Even when no line matched, the check still runs with "Unknown" and simply returns
             // false, so the caller can try another plugin.
-            return CheckClientInstall(osInfo.UseExternals, osInfo.HSI, tmp, extClient, client, doSudo);
+            return CheckClientInstall(osInfo.UseExternals, osInfo.HSI, ostype, extClient, client, doSudo);
         }
 
 
         public bool CheckClientInstall(bool useExternals, HostStatusInfo hsi, string ostype, ExternalClient extClient,
             SshExec client, bool doSudo) {
             string status = "Client not Installed";
-            var sta = false;
+            var installed = false;
 
             if (ostype == "zLinux") {
                 string line;
@@ -62,7 +62,7 @@ namespace PluginDetectZLinux {
                     // For output like "BESAgent-9.5.1-rhel", this keeps "9.5.1-rhel"; with no
                     // hyphen, IndexOf gives -1 and the whole line is kept.
                     status = $"Client Installed: {line.Substring(line.IndexOf("-") + 1).Trim()}";
-                    sta = true;
+                    installed = true;
                 }
 
                 // The SSH session is closed after every check, so the next call reconnects.
@@ -72,7 +72,7 @@ namespace PluginDetectZLinux {
 
                 hsi.OS = ostype;
                 hsi.Status = status;
-                hsi.ClientInstalled = sta;
+                hsi.ClientInstalled = installed;
                 // True means this plugin handled the host, not that the agent is present.
                 return true;
             }
