@@ -83,7 +83,7 @@ namespace BESNIXClientInstaller.components.installer {
             _log.Debug("Entering Homefolder");
 
             string OutputString = "";
-            string HomeFolderStirng = "";
+            string HomeFolderString = "";
             string CommandString = "";
 
             SshExec Ssh = new SshExec(_info.HSI.Host, _info.Info.Username, _info.Info.Password);
@@ -96,13 +96,13 @@ namespace BESNIXClientInstaller.components.installer {
 
             _log.Debug("Command " + CommandString + " returned : " + OutputString);
 
-            HomeFolderStirng = OutputString.Replace("\n", "");
+            HomeFolderString = OutputString.Replace("\n", "");
 
-            _log.Debug("Returning : " + HomeFolderStirng);
+            _log.Debug("Returning : " + HomeFolderString);
 
             Ssh.Close();
 
-            return (HomeFolderStirng);
+            return (HomeFolderString);
         }
 
         /// <summary>
@@ -703,7 +703,7 @@ namespace BESNIXClientInstaller.components.installer {
                 {
                     cmds.Add(string.Format("echo \"[Software\\\\BigFix\\\\EnterpriseClient\\\\Settings\\\\Client\\\\\"{0}\"]\" >> /var/opt/BESClient/besclient.config.default;", QuoteForShell(k)));
                     cmds.Add(string.Format("echo \"value = \"{0} >> /var/opt/BESClient/besclient.config.default;", QuoteForShell(_info.Info.RelaySettings[k])));
-                    cmds.Add(string.Format("echo \"effective date = 05 May 2006 16:50:36 gmt\" >> /var/opt/BESClient/besclient.config.default;"));
+                    cmds.Add("echo \"effective date = 05 May 2006 16:50:36 gmt\" >> /var/opt/BESClient/besclient.config.default;");
                 }
             }
 
