@@ -8,7 +8,6 @@ using BESNIXClientInstaller.components.config;
 using log4net;
 using System.Reflection;
 
-using BESNIXClientInstaller.components;
 namespace BESNIXClientInstaller.components {
     /// <summary>
     /// Settings shared by all hosts in one run, plus process-wide caches of detect plugins and
@@ -87,9 +86,6 @@ namespace BESNIXClientInstaller.components {
 
         private static void LoadPlugins()
         {
-            _detectPlugins = new List<IDetectPlugin>();
-            // The empty list made in the line above is discarded; the list that is used is
-            // whatever LoadDetectPlugins returns.
             _detectPlugins = PluginController.LoadDetectPlugins();
         }
 

@@ -1,5 +1,3 @@
-using BESNIXClientInstaller.components;
-
 namespace BESNIXClientInstaller.components {
     /// <summary>
     /// Has no members and is not used by the code shown.

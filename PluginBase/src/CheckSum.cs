@@ -104,8 +104,7 @@ namespace PluginBase
 			byte[] hash = md5.ComputeHash(arrbytAscii);
 			var hashString = BitConverter.ToString(hash);
 			hashString = hashString.Replace("-", "");
-			string strMd5Hash = hashString;
-			return strMd5Hash;
+			return hashString;
 		}
 	}
 }

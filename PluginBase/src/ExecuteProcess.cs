@@ -31,7 +31,7 @@ namespace PluginBase
 			{
 				// Only an argument that begins with "-pw " is masked, so the password must be
 				// passed together with that flag as one list element.
-				result.Add(value.ToLower().StartsWith("-pw ") ? String.Format("-pw XXXXXX") : value);
+				result.Add(value.ToLower().StartsWith("-pw ") ? "-pw XXXXXX" : value);
 			}
 			return result;
 		}

@@ -117,12 +117,9 @@ namespace PluginDetectSunOs
                 {
                     client.Close();
                 }
-                // The host info is updated through this reference, not copied, so the caller sees
-                // the OS and status.
-                HostStatusInfo newhsi = hsi;
-                newhsi.OS = ostype;
-                newhsi.Status = status;
-                newhsi.ClientInstalled = clientInstalled;
+                hsi.OS = ostype;
+                hsi.Status = status;
+                hsi.ClientInstalled = clientInstalled;
                 return true;
             }
             // Only a "sol" ostype returns true, so "Unknown" hosts are left untouched for other

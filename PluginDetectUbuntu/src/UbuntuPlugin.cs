@@ -122,10 +122,9 @@ namespace PluginDetectUbuntu {
 
                     // Returning true means an Ubuntu host was handled, whether or not the agent
                     // was found.
-                    HostStatusInfo hsInfo = hsi;
-                    hsInfo.OS = ostype;
-                    hsInfo.Status = status;
-                    hsInfo.ClientInstalled = clientInstalled;
+                    hsi.OS = ostype;
+                    hsi.Status = status;
+                    hsi.ClientInstalled = clientInstalled;
                     return true;
                 }
             }

@@ -1,7 +1,4 @@
 using PluginBase;
-using BESNIXClientInstaller.components.config;
-
-using BESNIXClientInstaller.components;
 
 namespace BESNIXClientInstaller.components.installer {
     /// <summary>
